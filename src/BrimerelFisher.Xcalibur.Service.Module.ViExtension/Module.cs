@@ -15,7 +15,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension
         {
             // when IViExtensionProvider is required, a single instance of ViExtensionProvider is provided
             base.Load(builder);
-            builder.RegisterType<ViExtensionProvider>().As<IViExtensionProvider>().SingleInstance();
+            builder.RegisterType<ViExtensionProvider>().As<IViExtensionProvider>().As<IStartable>().SingleInstance();
             builder.RegisterType<GatesHeadViExtClient>().As<IViExtListener>().As<IGhCardsInfo>().SingleInstance();
             builder.RegisterType<DetectorViExtClient>().As<IViExtListener>().As<IDetectorDataInfo>().SingleInstance();
             builder.RegisterType<SubjectWrapper<GhCardEventArgsBase>>().As<ISubjectWrapper<GhCardEventArgsBase>>().SingleInstance();

@@ -12,6 +12,7 @@ using BrimerelFisher.Foundation.Acquisition;
 using BrimerelFisher.Foundation.Enterprise.Client;
 using Brimerel.Xcalibur.Service.Contracts;
 using Brimerel.Xcalibur.Service.Contracts.Constants;
+using TNGVIExtDataContracts;
 
 namespace Brimerel.Xcalibur.Service.Module.ViExtension
 {
@@ -56,6 +57,35 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension
         {
             Exception exceptionOccured = null;
             EnsureNotNull(dataContractToBeSent);
+            try
+            {
+                var message = new VIExtensionMessage
+                {
+                    DataContractId = dataContractToBeSent.GetType().GUID,
+                    MessageBody = DataSerializer.ToXml(dataContractToBeSent),
+                    DateTime = DateTime.Now
+                };
+
+                switch (exchangeType)
+                {
+                    case ViExtExchangeType.Response:
+                        var requestId = (dataContractToBeSent as DataContractBase)?.RequestID ?? Guid.Empty;
+                        _viExtClient.SendResponse(recipients.ConvertTo(), requestId, message);
+                        break;
+                    case ViExtExchangeType.ExMgrToViExts:
+                        _viExtClient.SendToExtensionManager(message);
+                        break;
+                    default:
+                        _viExtClient.SendEvent(recipients.ConvertTo(), message);
+                        break;
+                }
+            }
+            catch (Exception exc)
+            {
+                _logger?.LogError($"RaiseEvent {typeof(T).Name} failed: {exc.Message}");
+                exceptionOccured = exc;
+            }
+
             if (exceptionOccured != null)
             {
                 throw exceptionOccured;
@@ -81,6 +111,21 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension
 
         private async Task InitializeViExtClient()
         {
+            try
+            {
+                _viExtClient = await _asyncRetryCreateViClientPolicy
+                    .ExecuteAsync(() => Task.FromResult(new DataAquisitionClient(PeerType.Applications))).ConfigureAwait(false);
+                _viExtClient.EventReceived += MsgHandlerEventRaised;
+                _viExtClient.ResponseReceived += MsgHandlerResponseRaised;
+
+                var isRegistered = await _asyncRetryCheckViClientRegisteredPolicy
+                    .ExecuteAsync(() => Task.FromResult(_viExtClient.IsRegistered())).ConfigureAwait(false);
+                _logger?.LogInformation($"The VI Extension client is registered: {isRegistered}");
+            }
+            catch (Exception exc)
+            {
+                _logger?.LogError($"The VI Extension client could not be initialized: {exc.Message}");
+            }
         }
 
         private void CreatePollyPolicy()
@@ -113,10 +158,20 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension
 
         private void MsgHandlerResponseRaised(string peerType, Guid requestId, VIExtensionMessage msg)
         {
+            _logger?.LogInformation($"Response from {peerType} to request {requestId}");
+            MsgHandlerEventRaised(peerType, msg);
         }
 
         private void MsgHandlerEventRaised(string peerType, VIExtensionMessage msg)
         {
+            try
+            {
+                ParallelBroadcast(_subscriptions.GetTheLatestSubscriptions(msg.DataContractId), msg, BroadcastTimeout, _logger).GetAwaiter().GetResult();
+            }
+            catch (Exception exc)
+            {
+                _logger?.LogError($"Message from {peerType} not handed on: {exc.Message}");
+            }
         }
 
         private static async Task ParallelBroadcast(Subscription[] clients, VIExtensionMessage msg, int timeout, ILogger logger)
