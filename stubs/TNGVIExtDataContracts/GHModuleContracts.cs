@@ -12,6 +12,24 @@ namespace TNGVIExtDataContracts
         Tandem
     }
 
+    public enum GHLCModel
+    {
+        Standard,
+        Neo
+    }
+
+    public enum GHFlowRegime
+    {
+        Nano,
+        Capillary
+    }
+
+    public enum GHInjectionWorkflow
+    {
+        Direct,
+        TrapAndElute
+    }
+
     public class GHInfoRequest : DataContractBase
     {
     }
@@ -40,11 +58,11 @@ namespace TNGVIExtDataContracts
 
     public class GHLCModuleInfo : GHModuleInfo
     {
-        public string FlowRegime { get; set; }
+        public GHFlowRegime FlowRegime { get; set; }
 
-        public string InjectionWorkflow { get; set; }
+        public GHInjectionWorkflow InjectionWorkflow { get; set; }
 
-        public string LCModel { get; set; }
+        public GHLCModel LCModel { get; set; }
 
         public GHLCType LCType { get; set; }
     }

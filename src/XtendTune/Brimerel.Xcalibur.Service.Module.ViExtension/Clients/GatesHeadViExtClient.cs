@@ -327,6 +327,18 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
         }
         private void Initialization()
         {
+            var subscriberId = typeof(GatesHeadViExtClient).FullName;
+            _viExtensionProvider.Subscribe<GHCardInserted>(ListenerConstants.GhCardInsertedSubscribeId, GhCardInsertedResponseHandler);
+            _viExtensionProvider.Subscribe<GHCardEjected>(subscriberId, GhCardEjectedResponseHandler);
+            _viExtensionProvider.Subscribe<GHCardFailure>(ListenerConstants.GhCardFailureSubscribeId, GhCardFailureResponseHandler);
+            _viExtensionProvider.Subscribe<GHCardPositionOptimized>(ListenerConstants.GhCardOptimizedSubscribeId, GhCardOptimizedResponseHandler);
+            _viExtensionProvider.Subscribe<GHLCOptimizationState>(subscriberId, GhLcOptimizationStateChangeResponseHandler);
+            _viExtensionProvider.Subscribe<GHMSOptimizationState>(subscriberId, GhMsOptimizationStateChangeResponseHandler);
+            _viExtensionProvider.Subscribe<GHLCStabilizedResponse>(subscriberId, GhLcStabilizedResponseHandler);
+            _viExtensionProvider.Subscribe<GHMSModuleInfo>(subscriberId, GhMsModuleInfoResponseHandler);
+            _viExtensionProvider.Subscribe<GHLCEquilibrateResponse>(subscriberId, GhLcEquilibrateResponseHandler);
+            _viExtensionProvider.Subscribe<GHLCStopEquilibrateResponse>(subscriberId, GhLcStopEquilibrateResponseHandler);
+            GetAllGhCardInfo(subscriberId, GhCardInfoResponseHandler, GetAllCardDetailsRequestId);
         }
 
         private void GetAllGhCardInfo(string subscribeId, Action<object, DateTime> actions, Guid requestId)
