@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Autofac;
+using Brimerel.Xcalibur.Common.Models.Detectors.Events;
 using Brimerel.Xcalibur.Common.Models.GhCard.Events;
 using Brimerel.Xcalibur.Service.Contracts;
 using Brimerel.Xcalibur.Service.Contracts.Constants;
@@ -19,6 +20,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension
             builder.RegisterType<GatesHeadViExtClient>().As<IViExtListener>().As<IGhCardsInfo>().SingleInstance();
             builder.RegisterType<DetectorViExtClient>().As<IViExtListener>().As<IDetectorDataInfo>().SingleInstance();
             builder.RegisterType<SubjectWrapper<GhCardEventArgsBase>>().As<ISubjectWrapper<GhCardEventArgsBase>>().SingleInstance();
+            builder.RegisterType<SubjectWrapper<DetectorDataEventArgsBase>>().As<ISubjectWrapper<DetectorDataEventArgsBase>>().SingleInstance();
         }
     }
 }
