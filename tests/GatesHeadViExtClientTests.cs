@@ -26,7 +26,7 @@ namespace ViExtension.Tests
             {
                 var events = Events(host);
                 var cards = host.Resolve<IGhCardsInfo>();
-                TestHost.WaitFor(() => cards.IsAnyCardInserted());
+                TestHost.WaitFor(() => cards.GetCardDetails(GhCardDetails.TopCardId).MaxRecommendedUsageTimeInHours == 500);
 
                 var top = cards.GetCardDetails(GhCardDetails.TopCardId);
                 Assert.Equal("SN-Top", top.SerialNo);
@@ -47,18 +47,16 @@ namespace ViExtension.Tests
                 Assert.True(cards.GetAllCardStatus()[GhCardDetails.TopCardId].IsCardInserted);
 
                 host.Send(Card(GHCardLocation.Bottom));
-                TestHost.WaitFor(() => cards.GetCardStatus(GhCardDetails.BottomCardId).IsCardInserted);
-                Assert.Equal("SN-Bottom", cards.GetCardDetails(GhCardDetails.BottomCardId).SerialNo);
                 TestHost.WaitFor(() => events.OfType<GhCardInsertedEventArgs>().Any(e => e.CardId == GhCardDetails.BottomCardId && e.Status.IsCardInserted));
+                Assert.Equal("SN-Bottom", cards.GetCardDetails(GhCardDetails.BottomCardId).SerialNo);
                 Assert.Contains(host.AuditTrail, m => m.StartsWith("CartInsertedResponse: loc =Bottom"));
 
                 host.Send(new GHCardEjected { Location = GHCardLocation.Top, IsCardEjected = true });
-                TestHost.WaitFor(() => !cards.GetCardStatus(GhCardDetails.TopCardId).IsCardInserted);
+                TestHost.WaitFor(() => events.OfType<GhCardInsertedEventArgs>().Any(e => e.CardId == GhCardDetails.TopCardId && !e.Status.IsCardInserted));
                 var ejected = cards.GetCardDetails(GhCardDetails.TopCardId);
                 Assert.Null(ejected.SerialNo);
                 Assert.False(ejected.Status.IsOptimized);
                 Assert.Equal("Top", ejected.Status.Location);
-                TestHost.WaitFor(() => events.OfType<GhCardInsertedEventArgs>().Any(e => e.CardId == GhCardDetails.TopCardId && !e.Status.IsCardInserted));
                 Assert.Contains(host.AuditTrail, m => m.StartsWith("CartEjectedResponse: loc =Top"));
                 Assert.True(cards.IsAnyCardInserted());
             }
@@ -129,9 +127,9 @@ namespace ViExtension.Tests
                 Assert.False(optimized.IsOptimized);
 
                 host.Send(new GHLCStabilizedResponse { Location = GHCardLocation.Top, IsStabilized = true, ErrorID = "S0", Error = "none" });
-                TestHost.WaitFor(() => cards.GetCardStatus(GhCardDetails.TopCardId).LcIsStabilized);
-                Assert.Equal(("S0", "none"), (cards.GetCardStatus(GhCardDetails.TopCardId).LcErrorId, cards.GetCardStatus(GhCardDetails.TopCardId).LcError));
-                Assert.Equal(lcStates.Length + msStates.Length + 1, events.OfType<GhCardOptimizationStatusEventArgs>().Count());
+                TestHost.WaitFor(() => events.OfType<GhCardOptimizationStatusEventArgs>().Count() == lcStates.Length + msStates.Length + 1);
+                var stabilized = cards.GetCardStatus(GhCardDetails.TopCardId);
+                Assert.Equal((true, "S0", "none"), (stabilized.LcIsStabilized, stabilized.LcErrorId, stabilized.LcError));
             }
         }
 
@@ -160,9 +158,10 @@ namespace ViExtension.Tests
             {
                 var starts = host.Receive<GHOptimizePositionRequest>();
                 var cancels = host.Receive<GHOptimizePositionCancelRequest>();
+                var events = Events(host);
                 var cards = host.Resolve<IGhCardsInfo>();
                 host.Send(Card(GHCardLocation.Top));
-                TestHost.WaitFor(() => cards.IsAnyCardInserted());
+                TestHost.WaitFor(() => events.OfType<GhCardInsertedEventArgs>().Any());
 
                 Assert.True(cards.StartEmitterOptimization(GhCardDetails.TopCardId, new GhCardOptimizationSettings { UseDefaults = true, UserDefinedPercentBForOptimization = 70 }));
                 TestHost.WaitFor(() => starts.Count == 1);
@@ -310,7 +309,7 @@ namespace ViExtension.Tests
                 CardInfo = new GHCardInfo
                 {
                     CardType = GHCardType.Nano, SerialNo = "SN-" + location, Model = "GH-75", FlowRateForOptimizationInMicroLPM = 0.3,
-                    PercentBForOptimization = 20, TemperatureForOptimizationInC = 45
+                    PercentBForOptimization = 20, TemperatureForOptimizationInC = 45, MaxRecommendedUsageTimeInHours = 500
                 }
             };
         }
