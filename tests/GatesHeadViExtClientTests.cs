@@ -264,11 +264,12 @@ namespace ViExtension.Tests
                 TestHost.WaitFor(() => events.OfType<GhEquilibrateRequestCompletedEventArgs>().Any());
                 Assert.Equal((GHCardLocation.Top, "equilibrate.meth"), (starts.Single().Location, starts.Single().MethodPath));
                 var started = events.OfType<GhEquilibrateRequestCompletedEventArgs>().Single();
-                Assert.Equal((EquilibrateRequestType.Start, true, "Top"), (started.RequestType, started.IsSuccess, started.CardId));
+                Assert.Equal((EquilibrateRequestType.Start, true, GhCardDetails.TopCardId), (started.RequestType, started.IsSuccess, started.CardId));
 
                 Assert.True(cards.StopEquilibration(GhCardDetails.BottomCardId).Result);
                 TestHost.WaitFor(() => events.OfType<GhEquilibrateRequestCompletedEventArgs>().Count() == 2);
                 Assert.Equal(GHCardLocation.Bottom, stops.Single().Location);
+                Assert.NotEqual(starts.Single().RequestID, stops.Single().RequestID);
                 var stopped = events.OfType<GhEquilibrateRequestCompletedEventArgs>().Last();
                 Assert.Equal((EquilibrateRequestType.Stop, false, "Q1"), (stopped.RequestType, stopped.IsSuccess, stopped.ErrorId));
             }
@@ -289,6 +290,10 @@ namespace ViExtension.Tests
 
                 Assert.Equal("L1", ((GhCardStatus)injection.RuntimeData["leftCardStatus"]).MsErrorId);
                 Assert.Equal("R1", ((GhCardStatus)injection.RuntimeData["rightCardStatus"]).MsErrorId);
+
+                var events = Events(host);
+                host.Send(new GHLCEquilibrateResponse { Location = GHCardLocation.Bottom, IsDone = true });
+                TestHost.WaitFor(() => events.OfType<GhEquilibrateRequestCompletedEventArgs>().Any(e => e.CardId == GhCardDetails.BottomCardId));
             }
         }
 

@@ -935,7 +935,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
                 _viExtensionProvider.RaiseEvent(new GHLCStopEquilibrateRequest
                 {
                     Location = cardLocation,
-                    RequestID = GhLcEquilibrateRequestId
+                    RequestID = GhLcStopEquilibrateRequestId
                 },
                 new List<RecipientType> { RecipientType.GHMgr }, ViExtExchangeType.ExMgrToViExts);
             }

@@ -67,12 +67,13 @@ namespace Brimerel.Xcalibur.Common.Models.GhCard.Events
     }
 
     /// <summary>
-    /// The answer to a start or stop equilibration request, for the card at <paramref name="location"/>.
+    /// The answer to a start or stop equilibration request, for the card at <paramref name="location"/>;
+    /// its <see cref="GhCardEventArgsBase.CardId"/> is that card's id, as in every card event.
     /// </summary>
     public class GhEquilibrateRequestCompletedEventArgs : GhCardEventArgsBase
     {
         public GhEquilibrateRequestCompletedEventArgs(string location, bool isSuccess, string error, string errorId, EquilibrateRequestType requestType)
-            : base(location, null)
+            : base(location == "Top" ? GhCardDetails.TopCardId : GhCardDetails.BottomCardId, null)
         {
             IsSuccess = isSuccess;
             Error = error;
