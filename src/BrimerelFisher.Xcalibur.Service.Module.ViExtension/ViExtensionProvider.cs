@@ -140,7 +140,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension
                     {
                         if (retryCount % 5 == 0)
                         {
-                            _logger?.LogInformation($"Polly: The VI Extension client is still registering... [{result.Exception.Message}]");
+                            _logger?.LogInformation($"Polly: The VI Extension client is still registering... [{result.Exception?.Message}]");
                         }
                     });
 
@@ -152,7 +152,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension
                     pauseBetweenRetry => TimeSpan.FromSeconds(2),
                     (result, timespan, retryCount, context) =>
                     {
-                        _logger?.LogInformation($"Polly: Create Data Acquisition Client failed. [{result.Exception.Message}]");
+                        _logger?.LogInformation($"Polly: Create Data Acquisition Client failed. [{result.Exception?.Message}]");
                     });
         }
 
