@@ -30,8 +30,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension
 
         public ViExtensionProvider(ILoggerFactory loggerFactory)
         {
-            var factory = loggerFactory;
-            _logger = factory?.CreateLogger(typeof(ViExtensionProvider).Namespace);
+            _logger = loggerFactory?.CreateLogger(typeof(ViExtensionProvider).Namespace);
             _subscriptions = new Subscriptions(_logger);
             CreatePollyPolicy();
         }
