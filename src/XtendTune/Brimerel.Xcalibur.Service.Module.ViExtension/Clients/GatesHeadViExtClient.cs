@@ -879,7 +879,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
             {
                 _logger?.LogInformation("RaiseNominalFlowGradientRequest: raise a nominal flow gradient request");
 
-                var cardLocation = (cardId == "1") ? GHCardLocation.Top : GHCardLocation.Bottom;
+                var cardLocation = (cardId == GhCardDetails.TopCardId) ? GHCardLocation.Top : GHCardLocation.Bottom;
                 _viExtensionProvider.RaiseEvent(new GHValidateMethodforEquilibrateRequest
                 {
                     Location = cardLocation,
@@ -931,7 +931,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
             {
                 _logger?.LogInformation("Stop Equilibrate: raise request");
 
-                var cardLocation = (cardId == "1") ? GHCardLocation.Top : GHCardLocation.Bottom;
+                var cardLocation = (cardId == GhCardDetails.TopCardId) ? GHCardLocation.Top : GHCardLocation.Bottom;
                 _viExtensionProvider.RaiseEvent(new GHLCStopEquilibrateRequest
                 {
                     Location = cardLocation,
