@@ -390,19 +390,19 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
             try
             {
                 
-                if (data is GHLCOptimizationState cardOptimized)
+                if (data is GHLCOptimizationState optimizationState)
                 {
-                    _logger?.LogInformation("GHLcOptimizationStateChangeResponse: loc =" + cardOptimized.Location.ToString() + ", state =" + cardOptimized.State.ToString());
-                    string cardIdentifier = (cardOptimized.Location == GHCardLocation.Top) ? GhCardDetails.TopCardId : GhCardDetails.BottomCardId;
+                    _logger?.LogInformation("GHLcOptimizationStateChangeResponse: loc =" + optimizationState.Location.ToString() + ", state =" + optimizationState.State.ToString());
+                    string cardIdentifier = (optimizationState.Location == GHCardLocation.Top) ? GhCardDetails.TopCardId : GhCardDetails.BottomCardId;
                     GhCardStatus cardStatus = _ghCardDetailsDict[cardIdentifier].Status;
                     if (cardStatus.LcOptimizeState != LcOptimizeState.Failed && cardStatus.LcOptimizeState != LcOptimizeState.Cancelled)
                     {
                         cardStatus.PreviousLcOptimizeState = cardStatus.LcOptimizeState;
                     }
 
-                    cardStatus.LcOptimizeState = cardOptimized.State.ToLcOptimizeState();
+                    cardStatus.LcOptimizeState = optimizationState.State.ToLcOptimizeState();
 
-                    string message = $"GHLcOptimizationStateChangeResponse -{cardOptimized.Location.ToString()}, LC={cardStatus.LcOptimizeState}, MS={cardStatus.MsOptimizeState}, isOptimized={cardStatus.IsOptimized}";
+                    string message = $"GHLcOptimizationStateChangeResponse -{optimizationState.Location.ToString()}, LC={cardStatus.LcOptimizeState}, MS={cardStatus.MsOptimizeState}, isOptimized={cardStatus.IsOptimized}";
                     _logger?.LogInformation(message);
                     _ghCardSubject?.RaiseEvent(new GhCardOptimizationStatusEventArgs(cardIdentifier, cardStatus));
 
@@ -429,18 +429,18 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
             try
             {
 
-                if (data is GHMSOptimizationState cardOptimized)
+                if (data is GHMSOptimizationState optimizationState)
                 {
-                    _logger?.LogInformation("GHMsOptimizationStateChangeResponse: loc =" + cardOptimized.Location.ToString() + ", state =" + cardOptimized.State.ToString());
-                    string cardIdentifier = (cardOptimized.Location == GHCardLocation.Top) ? GhCardDetails.TopCardId : GhCardDetails.BottomCardId;
+                    _logger?.LogInformation("GHMsOptimizationStateChangeResponse: loc =" + optimizationState.Location.ToString() + ", state =" + optimizationState.State.ToString());
+                    string cardIdentifier = (optimizationState.Location == GHCardLocation.Top) ? GhCardDetails.TopCardId : GhCardDetails.BottomCardId;
                     GhCardStatus cardStatus = _ghCardDetailsDict[cardIdentifier].Status;
                     if (cardStatus.MsOptimizeState != MsOptimizeState.Failed && cardStatus.MsOptimizeState != MsOptimizeState.Cancelled)
                     {
                         cardStatus.PreviousMsOptimizeState = cardStatus.MsOptimizeState;
                     }
 
-                    cardStatus.MsOptimizeState = cardOptimized.State.ToMsOptimizeState();
-                    _logger?.LogInformation($"GHMsOptimizationStateChangeResponse -{cardOptimized.Location.ToString()}, LC={cardStatus.LcOptimizeState}, MS={cardStatus.MsOptimizeState}, isOptimized={cardStatus.IsOptimized}");
+                    cardStatus.MsOptimizeState = optimizationState.State.ToMsOptimizeState();
+                    _logger?.LogInformation($"GHMsOptimizationStateChangeResponse -{optimizationState.Location.ToString()}, LC={cardStatus.LcOptimizeState}, MS={cardStatus.MsOptimizeState}, isOptimized={cardStatus.IsOptimized}");
 
                     _ghCardSubject?.RaiseEvent(new GhCardOptimizationStatusEventArgs(cardIdentifier, cardStatus));
                 }
@@ -527,18 +527,18 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
 
             try
             {
-                var inserted = data as GHCardInfoResponse;
-                if (inserted == null)
+                var cardInfoResponse = data as GHCardInfoResponse;
+                if (cardInfoResponse == null)
                 {
                     _logger?.LogError("GhCardInfoResponseHandler - response is not of GHCardInfoResponse type");
                     return;
                 }
-                IDictionary<GHCardLocation, GHCardInserted> cardInfoLocationDict = inserted.CardInfo;
+                IDictionary<GHCardLocation, GHCardInserted> cardInfoLocationDict = cardInfoResponse.CardInfo;
                 if (cardInfoLocationDict != null && cardInfoLocationDict.ContainsKey(GHCardLocation.Top))
                 {
                     UpdateGhCardInfo(cardInfoLocationDict[GHCardLocation.Top], GhCardDetails.TopCardId);
                 }
-                if (cardInfoLocationDict != null && inserted.CardInfo.ContainsKey(GHCardLocation.Bottom))
+                if (cardInfoLocationDict != null && cardInfoResponse.CardInfo.ContainsKey(GHCardLocation.Bottom))
                 {
                     UpdateGhCardInfo(cardInfoLocationDict[GHCardLocation.Bottom], GhCardDetails.BottomCardId);
                 }
@@ -843,9 +843,9 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
                 }
 
                 var module = validationResponse.ModuleType.ToString();
-                Guid reqReqId = validationResponse.RequestID ?? Guid.Empty;
+                Guid requestId = validationResponse.RequestID ?? Guid.Empty;
 
-                _logger?.LogInformation($"ValidateEquilibrateMethod received - {module}, {validationResponse.ModuleType}, {validationResponse.IsValid}, {reqReqId}");
+                _logger?.LogInformation($"ValidateEquilibrateMethod received - {module}, {validationResponse.ModuleType}, {validationResponse.IsValid}, {requestId}");
 
                 switch (validationResponse.ModuleType)
                 {
