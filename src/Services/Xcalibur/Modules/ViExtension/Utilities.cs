@@ -16,8 +16,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
         /// <returns>True, if Xcalibur is not launched but Tray App is running. False, otherwise.</returns>
         public static bool IsCardNotifyNeeded()
         {
-            var result = !IsXcaliburLaunched() && IsTrayAppRunning();
-            return result;
+            return !IsXcaliburLaunched() && IsTrayAppRunning();
         }
 
         /// <summary>
@@ -26,8 +25,7 @@ namespace Brimerel.Xcalibur.Service.Module.ViExtension.Clients
         /// <returns>True, if Xcalibur is launched. False, otherwise.</returns>
         public static bool IsXcaliburLaunched()
         {
-            var isXcaliburLaunched = Process.GetProcessesByName("HomePage").FirstOrDefault();
-            return isXcaliburLaunched!=null;
+            return Process.GetProcessesByName("HomePage").FirstOrDefault() != null;
         }
 
         /// <summary>
